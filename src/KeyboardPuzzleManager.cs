@@ -80,8 +80,7 @@ public class KeyboardPuzzleManager : MonoBehaviour
     [ContextMenu("Принудительно включить печать и убрать ворнинг")]
     public void ForceCompletePuzzle()
     {
-        // Does not check isCompleted, so calling it after a normal win invokes onPuzzleCompleted a
-        // second time.
+        if (isCompleted) return;
         isCompleted = true;
         if (warningsText != null) warningsText.SetActive(false);
         if (TerminalTextManager.Instance != null) TerminalTextManager.Instance.SetTypingEnabled(true);

@@ -46,6 +46,7 @@ public class Level1Manager : MonoBehaviour
     [Tooltip("Количество циклов волны")]
     public int waveCycles = 2;
     private bool hasTriggered;
+    private bool playerInside;
     private CharacterController playerController;
 
     /// <summary>
@@ -162,31 +163,34 @@ public class Level1Manager : MonoBehaviour
         if (playerController == null) FindPlayer();
 
         // Overlap is polled every frame as well as through OnTriggerEnter, because a
-        // CharacterController moved without a rigidbody may not raise trigger events. hasTriggered
-        // stops a second start in the same frame.
+        // CharacterController moved without a rigidbody may not raise trigger events. Only the
+        // frame the player gets in starts the sequence, and playerInside keeps the two paths from
+        // starting it twice for one entry.
         if (slideTriggerCube != null && playerController != null)
         {
-            if (slideTriggerCube.bounds.Intersects(playerController.bounds))
+            bool inside = slideTriggerCube.bounds.Intersects(playerController.bounds);
+            if (inside && !playerInside)
             {
                 TriggerLevelSequence();
             }
+            playerInside = inside;
         }
     }
 
     private void OnTriggerEnter(Collider other)
     {
-        if (hasTriggered && triggerOnce) return;
+        if ((hasTriggered && triggerOnce) || playerInside) return;
 
         if (other.CompareTag("Player") || other.GetComponent<CharacterController>() != null)
         {
+            playerInside = true;
             TriggerLevelSequence();
         }
     }
 
     public void TriggerLevelSequence()
     {
-        // With triggerOnce off, every later overlap frame starts another full sequence in
-        // parallel.
+        // With triggerOnce off, every later entry starts another full sequence.
         if (hasTriggered && triggerOnce) return;
         hasTriggered = true;
 

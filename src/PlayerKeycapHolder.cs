@@ -94,9 +94,9 @@ public class PlayerKeycapHolder : MonoBehaviour
 
             if (lmbPressed)
             {
-                // A click with no socket in aim does nothing; the key cap is only placed, never
-                // thrown, by the mouse.
-                if (currentSocket != null)
+                // A click with no socket in aim, or at a socket that can't take it, does nothing; the
+                // key cap is only placed, never thrown, by the mouse.
+                if (currentSocket != null && currentSocket.CanAccept(carriedKeycap))
                 {
                     currentSocket.PlaceKeycap(carriedKeycap);
                     // Both references are cleared because the socket now owns the key cap.
