@@ -28,7 +28,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => Alive(o);
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => name;
 
         internal static bool Alive(Object o) => o is not null && !o.destroyed;
 
@@ -63,8 +62,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -147,7 +144,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public string tag => gameObject.tag;
 
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
@@ -333,7 +329,7 @@ namespace UnityEngine
         public ContextMenu(string itemName) { }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Warning = 2, Log = 3 }
 
     public static class Application
     {

@@ -8,7 +8,7 @@ using UnityStandIn;
 
 namespace UnityEngine
 {
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum CollisionDetectionMode { Discrete, Continuous }
 
     public class Collider : Component
     {
@@ -203,7 +203,7 @@ namespace UnityEngine
                 if (entry is float t && t <= maxDistance && t < best)
                 {
                     best = t;
-                    hitInfo = new RaycastHit { collider = c, distance = t, point = ray.origin + ray.direction * t };
+                    hitInfo = new RaycastHit { collider = c };
                 }
             }
             return hitInfo.collider != null;

@@ -7,8 +7,8 @@ using UnityStandIn;
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Point }
+    public enum TextureWrapMode { Repeat }
 
     public class Renderer : Component
     {

@@ -13,8 +13,16 @@ public class JobTests : LevelTest
     public void J1_ReachingTheCubeRunsTheStartSequenceOnce()
     {
         var codeTexts = new HashSet<string>();
-        Hold(0.5f, () => codeTexts.Add(level.CodeText.text), KeyCode.W);
-        Run(15f, () => codeTexts.Add(level.CodeText.text));
+        int lampChanges = 0;
+        bool lampOn = level.LampLight.activeSelf;
+        System.Action watch = () =>
+        {
+            codeTexts.Add(level.CodeText.text);
+            if (level.LampLight.activeSelf != lampOn) lampChanges++;
+            lampOn = level.LampLight.activeSelf;
+        };
+        Hold(0.5f, watch, KeyCode.W);
+        Run(15f, watch);
 
         Material screen = level.Monitor.materials[1];
         Assert.StartsWith("New Screen", screen.name);
@@ -22,7 +30,7 @@ public class JobTests : LevelTest
         Assert.Equal(1, Plays("Glitch"));
         Assert.False(level.GlitchAudio.isPlaying);
         Assert.True(level.ComputerAudio.isPlaying && level.ComputerAudio.loop);
-        Assert.True(level.LampLight.activeSelf);
+        Assert.True(level.LampLight.activeSelf && lampChanges > 2);
         Assert.StartsWith("Lamp On", level.Lamp.material.name);
         Assert.Contains("print(\"Hello,  !\")", codeTexts);
         Assert.Contains(codeTexts, t => t.Contains("<voffset=0.25em>"));
@@ -135,7 +143,7 @@ public class JobTests : LevelTest
         GameObject key = Lay("X", 2f, -0.5f);
         Material look = key.GetComponent<MeshRenderer>().materials[0];
         AimAt(key.transform.position + Vector3.up * 0.1f);
-        Assert.True(look.IsKeywordEnabled("_EMISSION"));
+        Assert.True(look.IsKeywordEnabled("_EMISSION") && look.GetColor("_EmissionColor").r > 0f);
 
         Press(KeyCode.E);
         Assert.Same(key, level.Holder.CarriedKeycap);
@@ -162,10 +170,8 @@ public class JobTests : LevelTest
     [Fact]
     public void J6_ACarriedKeycapIsSeatedByClickAndTakenOutWithE()
     {
-        StandAt(new Vector3(-1.8f, Level1.KeyboardTop, -0.5f));
-        GameObject key = PickUp("W");
         KeycapSocket socket = level.Sockets["W"];
-        AimAt(socket.transform.position);
+        GameObject key = CarryToSocket("W", socket);
         Assert.True(socket.hintRenderer.enabled && socket.hintRenderer.gameObject.activeSelf);
 
         Press(KeyCode.Mouse0);
@@ -185,10 +191,8 @@ public class JobTests : LevelTest
     [Fact]
     public void J6_AClickAtAnOccupiedSocketKeepsTheKeycapInHand()
     {
-        StandAt(new Vector3(-1.8f, Level1.KeyboardTop, -0.5f));
-        GameObject key = PickUp("X");
         KeycapSocket socket = level.Sockets["Q"];
-        AimAt(socket.transform.position);
+        GameObject key = CarryToSocket("X", socket);
         Assert.False(socket.hintRenderer.enabled);
         Press(KeyCode.Mouse0);
 

@@ -99,6 +99,15 @@ public abstract class LevelTest : IDisposable
         return key;
     }
 
+    /// <summary>Picks the keycap up in front of the socket's row and aims at the socket.</summary>
+    protected GameObject CarryToSocket(string letter, KeycapSocket socket)
+    {
+        StandAt(new Vector3(socket.transform.position.x, Level1.KeyboardTop, -0.5f));
+        GameObject key = PickUp(letter);
+        AimAt(socket.transform.position);
+        return key;
+    }
+
     /// <summary>Seats the keycap in the socket by hand and stands the player on it.</summary>
     protected GameObject SeatAndStand(string socket, string letter)
     {
