@@ -128,8 +128,8 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public float aspect { get; set; } = 16f / 9f;
+        private const float FieldOfView = 60f;
+        private const float Aspect = 16f / 9f;
 
         /// <summary>The first active camera tagged MainCamera.</summary>
         public static Camera main
@@ -144,8 +144,8 @@ namespace UnityEngine
 
         public Ray ViewportPointToRay(Vector3 viewportPoint)
         {
-            float tan = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            Vector3 local = new Vector3((viewportPoint.x - 0.5f) * 2f * tan * aspect, (viewportPoint.y - 0.5f) * 2f * tan, 1f);
+            float tan = MathF.Tan(FieldOfView * 0.5f * Mathf.Deg2Rad);
+            Vector3 local = new Vector3((viewportPoint.x - 0.5f) * 2f * tan * Aspect, (viewportPoint.y - 0.5f) * 2f * tan, 1f);
             return new Ray(transform.position, transform.rotation * local);
         }
     }
