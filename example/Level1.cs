@@ -70,8 +70,6 @@ public sealed class Level1
         for (int i = 0; i < LooseLetters.Length; i++)
         {
             GameObject key = Keycap("Keycap_" + LooseLetters[i], LooseLetters[i], root, new Vector3(-1.5f + i * 0.5f, 0.5f, -0.3f), keycapMaterial);
-            Add<BoxCollider>(key).size = KeySize;
-            key.GetComponent<BoxCollider>().center = KeyCenter;
             key.GetComponent<MeshCollider>().convex = true;
             dropped.Add(Add<Rigidbody>(key));
             LooseKeycaps[LooseLetters[i]] = key;
@@ -89,6 +87,7 @@ public sealed class Level1
                 string letter = NeighbourLetters[i, side];
                 KeycapSocket socket = Socket(letter, root, new Vector3(TargetX[i] + (side == 0 ? -0.35f : 0.35f), KeyboardTop, SocketRowZ));
                 neighbours[side] = Keycap("Key_" + letter, letter, socket.transform, Vector3.zero, keycapMaterial);
+                neighbours[side].GetComponent<BoxCollider>().enabled = false;
                 socket.currentPlacedKeycap = neighbours[side];
                 socket.correctKeycapsForThisSocket = new[] { neighbours[side] };
                 SeatedKeys[letter] = neighbours[side];
@@ -218,7 +217,7 @@ public sealed class Level1
     private static readonly Vector3 KeyCenter = new Vector3(0f, 0.05f, 0f);
     private static readonly Vector3 KeySize = new Vector3(0.3f, 0.1f, 0.3f);
 
-    /// <summary>A keycap with its letter, mesh, renderer and mesh collider; its origin is its bottom centre.</summary>
+    /// <summary>A keycap with its letter, mesh, renderer, mesh collider and a box of its size; its origin is its bottom centre.</summary>
     private static GameObject Keycap(string name, string letter, Transform parent, Vector3 localPosition, Material material)
     {
         GameObject key = Make(name, parent, localPosition);
@@ -226,6 +225,7 @@ public sealed class Level1
         Add<MeshFilter>(key).sharedMesh = new Mesh { name = "Keycap", bounds = new Bounds(KeyCenter, KeySize) };
         Add<MeshRenderer>(key).material = material;
         Add<MeshCollider>(key);
+        Box(key, KeyCenter, KeySize);
         return key;
     }
 

@@ -512,6 +512,16 @@ public class PlayerKeycapHolder : MonoBehaviour
 
         var rb = newKeycap.GetComponentInParent<Rigidbody>();
         Transform keycapRoot = (rb != null) ? rb.transform : newKeycap.transform;
+        if (rb == null)
+        {
+            // A seated key cap has no body; it gets the one PickupKeycap gives, so it can be
+            // dropped or thrown later.
+            rb = keycapRoot.gameObject.AddComponent<Rigidbody>();
+            rb.mass = 0.15f;
+            rb.linearDamping = 2f;
+            rb.angularDamping = 5f;
+            rb.collisionDetectionMode = CollisionDetectionMode.Continuous;
+        }
 
         if (rb != null)
         {

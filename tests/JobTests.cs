@@ -351,6 +351,14 @@ public class JobTests : LevelTest
         Assert.Equal(seatedAt.z, carried.transform.position.z, 3);
 
         Press(KeyCode.E);
+        Run(1f);
+        Assert.Null(seated.transform.parent);
+        Assert.Equal(Level1.KeyboardTop, seated.transform.position.y, 3);
+        AimAt(seated.transform.position + Vector3.up * 0.1f);
+        Press(KeyCode.E);
+        Assert.Same(seated, level.Holder.CarriedKeycap);
+
+        Press(KeyCode.E);
         carried = PickUp("X");
         Run(3.5f);
         Assert.Same(carried, level.Holder.CarriedKeycap);
@@ -368,11 +376,12 @@ public class JobTests : LevelTest
         Assert.Same(loose, socket.currentPlacedKeycap);
         Assert.Same(socket.transform, loose.transform.parent);
         Assert.Null(seated.transform.parent);
-        Assert.Equal(2.5f, seated.transform.position.x, 3);
-        Assert.Equal(-1.5f, seated.transform.position.z, 3);
         Assert.Equal(1, Plays("Swap"));
 
         Run(1f);
+        Assert.Equal(2.5f, seated.transform.position.x, 3);
+        Assert.Equal(Level1.KeyboardTop, seated.transform.position.y, 3);
+        Assert.Equal(-1.5f, seated.transform.position.z, 3);
         StandOn(seated);
         Hold(1.25f, KeyCode.LeftShift);
         Assert.Equal(1, Plays("Swap"));
