@@ -514,8 +514,8 @@ public class PlayerKeycapHolder : MonoBehaviour
         Transform keycapRoot = (rb != null) ? rb.transform : newKeycap.transform;
         if (rb == null)
         {
-            // A seated key cap has no body; it gets the one PickupKeycap gives, so it can be
-            // dropped or thrown later.
+            // У вставленной клавиши нет тела: даём то же, что в PickupKeycap, чтобы её можно было
+            // бросить или уронить
             rb = keycapRoot.gameObject.AddComponent<Rigidbody>();
             rb.mass = 0.15f;
             rb.linearDamping = 2f;
