@@ -210,12 +210,12 @@ public class KeycapSocket : MonoBehaviour
                     break;
                 }
 
-                // "(Clone)" is stripped so spawned copies match their prefab names; the substring
-                // test runs both ways, so one name that contains the other counts as a match.
+                // "(Clone)" is stripped so spawned copies match their prefab names; the names must
+                // then be equal, so a name that only contains the other is no match.
                 string pName = currentPlacedKeycap.name.Replace("(Clone)", "").Trim().ToLower();
                 string cName = cr.name.Replace("(Clone)", "").Trim().ToLower();
 
-                if (pName.Contains(cName) || cName.Contains(pName))
+                if (pName == cName)
                 {
                     isCorrect = true;
                     break;

@@ -262,8 +262,9 @@ public class Level1Manager : MonoBehaviour
         // Renderer.materials returns per-renderer copies; the edited array must be assigned back
         // for changes to appear.
         Material[] mats = monitorRenderer.materials;
-        Material activeNoiseMat = customGlitchMaterial != null ? customGlitchMaterial : proceduralNoiseMaterial;
-        // A copy, so the random offsets below never reach the shared newMaterial asset.
+        Material activeNoiseMat = customGlitchMaterial != null ? new Material(customGlitchMaterial) : proceduralNoiseMaterial;
+        // Copies, so the random offsets below never reach the shared newMaterial or custom glitch
+        // asset.
         Material tempGlitchMat = newMaterial != null ? new Material(newMaterial) : new Material(oldMaterial);
 
         while (timer < glitchDuration)
@@ -319,6 +320,12 @@ public class Level1Manager : MonoBehaviour
         }
 
         SetScreenMaterial(newMaterial, finalScreenOffset);
+        // Копии глитча сняты с экрана и больше не нужны
+        if (newMaterial != null)
+        {
+            Destroy(tempGlitchMat);
+            if (customGlitchMaterial != null) Destroy(activeNoiseMat);
+        }
 
         if (lampToggleObject != null) lampToggleObject.SetActive(lampFinalState);
         if (lampRenderer != null)
@@ -399,6 +406,9 @@ public class Level1Manager : MonoBehaviour
         }
 
         mats[screenSlotIndex] = mat;
+        // Сдвиг пишется в собственную копию рендерера, а не в общий ассет
+        monitorRenderer.materials = mats;
+        mats = monitorRenderer.materials;
         if (mats[screenSlotIndex].HasProperty("_MainTex"))
         {
             mats[screenSlotIndex].mainTextureOffset = offset;

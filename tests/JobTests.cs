@@ -234,6 +234,8 @@ public class JobTests : LevelTest
         KeycapSocket socket = level.Sockets["W"];
         int ejected = 0;
         socket.onWrongKeyEjected.AddListener(() => ejected++);
+        // A name that holds the right keycap's name, as a copied object gets, is no match.
+        level.LooseKeycaps["X"].name = "Keycap_W (1)";
         GameObject key = SeatAndStand("W", "X");
         float highest = PlayerPosition.y;
         Hold(1.6f, KeyCode.LeftShift);
