@@ -387,36 +387,36 @@ public class KeycapSocket : MonoBehaviour
 
         MeshFilter mf = obj.GetComponentInChildren<MeshFilter>();
         GameObject geo = (mf != null) ? mf.gameObject : obj;
-        BoxCollider cap = obj.GetComponentInChildren<BoxCollider>(true);
-        if (cap == null)
+        BoxCollider boxCol = obj.GetComponentInChildren<BoxCollider>(true);
+        if (boxCol == null)
         {
             // The box is placed on the object that holds the mesh and sized to the mesh bounds in
             // that object's local space; with no mesh it keeps the default size.
-            cap = geo.AddComponent<BoxCollider>();
+            boxCol = geo.AddComponent<BoxCollider>();
             if (mf != null && mf.sharedMesh != null)
             {
-                cap.center = mf.sharedMesh.bounds.center;
-                cap.size = mf.sharedMesh.bounds.size;
+                boxCol.center = mf.sharedMesh.bounds.center;
+                boxCol.size = mf.sharedMesh.bounds.size;
             }
         }
-        cap.enabled = true;
-        cap.isTrigger = false;
+        boxCol.enabled = true;
+        boxCol.isTrigger = false;
 
         if (playerController != null)
         {
             // For 0.35 s the key ignores the player so it does not push them aside as it launches.
-            StartCoroutine(RestorePlayerCollisionRoutine(cap, playerController, 0.35f));
+            StartCoroutine(RestorePlayerCollisionRoutine(boxCol, playerController, 0.35f));
         }
 
         Physics.SyncTransforms();
 
         // A random horizontal direction; if both components come out zero, normalized gives zero
         // and the key goes straight up.
-        Vector3 randX = new Vector3(Random.Range(-1f, 1f), 0f, Random.Range(-1f, 1f)).normalized;
+        Vector3 horizDir = new Vector3(Random.Range(-1f, 1f), 0f, Random.Range(-1f, 1f)).normalized;
         float upForce = Random.Range(ejectUpForceMin, ejectUpForceMax);
         float horizSpeed = Random.Range(0.1f, ejectHorizForce);
 
-        rb.linearVelocity = Vector3.up * upForce + randX * horizSpeed;
+        rb.linearVelocity = Vector3.up * upForce + horizDir * horizSpeed;
         rb.angularVelocity = Random.insideUnitSphere * ejectTorque;
     }
 
@@ -462,43 +462,43 @@ public class KeycapSocket : MonoBehaviour
         if (oldItem == null) oldItem = old.GetComponentInParent<KeycapItem>();
         if (oldItem != null) oldItem.isEjected = true;
 
-        Rigidbody schRb = newKeycap.GetComponentInParent<Rigidbody>();
-        Transform schRoot = (schRb != null) ? schRb.transform : newKeycap.transform;
+        Rigidbody newRb = newKeycap.GetComponentInParent<Rigidbody>();
+        Transform newRoot = (newRb != null) ? newRb.transform : newKeycap.transform;
 
-        if (schRb != null)
+        if (newRb != null)
         {
-            schRb.isKinematic = true;
+            newRb.isKinematic = true;
             // isKinematic is set first so the body does not move during the frame before Destroy
             // takes effect.
-            Destroy(schRb);
+            Destroy(newRb);
         }
 
-        schRoot.SetParent(transform);
-        schRoot.localEulerAngles = snappedLocalRotation;
-        schRoot.localPosition = cachedLocalPos;
+        newRoot.SetParent(transform);
+        newRoot.localEulerAngles = snappedLocalRotation;
+        newRoot.localPosition = cachedLocalPos;
 
-        BoxCollider[] newCols = schRoot.GetComponentsInChildren<BoxCollider>(true);
+        BoxCollider[] newCols = newRoot.GetComponentsInChildren<BoxCollider>(true);
         // Box colliders go off while seated; the mesh colliders are turned back on at the end of
         // the frame by FinalizePlacementRoutine.
         foreach (var c in newCols) c.enabled = false;
 
         if (playerController != null)
         {
-            Collider[] allColliders = schRoot.GetComponentsInChildren<Collider>();
+            Collider[] allColliders = newRoot.GetComponentsInChildren<Collider>();
             // Clears any ignore left from a launch, so the player can stand on the seated key
             // again.
             foreach (Collider c in allColliders)
                 Physics.IgnoreCollision(c, playerController, false);
         }
 
-        StartCoroutine(FinalizePlacementRoutine(schRoot));
+        StartCoroutine(FinalizePlacementRoutine(newRoot));
 
         // НОВАЯ, ФИКСИРОВАННАЯ КЛАВИША СТАНОВИТСЯ СТАТИЧНОЙ
-        KeycapItem schItem = schRoot.GetComponentInChildren<KeycapItem>(true);
-        if (schItem == null) schItem = schRoot.GetComponentInParent<KeycapItem>();
-        if (schItem != null) schItem.isEjected = false;
+        KeycapItem newItem = newRoot.GetComponentInChildren<KeycapItem>(true);
+        if (newItem == null) newItem = newRoot.GetComponentInParent<KeycapItem>();
+        if (newItem != null) newItem.isEjected = false;
 
-        currentPlacedKeycap = schRoot.gameObject;
+        currentPlacedKeycap = newRoot.gameObject;
         isOccupied = true;
         Physics.SyncTransforms();
 
@@ -578,30 +578,30 @@ public class KeycapSocket : MonoBehaviour
         shiftHoldTimer = 0f;
         currentDepressRatio = 0f;
 
-        Transform c = (currentPlacedKeycap != null) ? currentPlacedKeycap.transform : null;
+        Transform keycapRoot = (currentPlacedKeycap != null) ? currentPlacedKeycap.transform : null;
         currentPlacedKeycap = null;
 
         // When no key is recorded, the first child that is not the hint object is taken as the
         // key.
-        if (c == null)
+        if (keycapRoot == null)
         {
             foreach (Transform t in transform)
             {
                 if (hintRenderer != null && t == hintRenderer.transform) continue;
-                c = t;
+                keycapRoot = t;
                 break;
             }
         }
 
-        if (c != null)
+        if (keycapRoot != null)
         {
-            KeycapItem keyItem = c.GetComponentInChildren<KeycapItem>(true);
+            KeycapItem keyItem = keycapRoot.GetComponentInChildren<KeycapItem>(true);
             if (keyItem != null) keyItem.isEjected = true;
 
-            c.SetParent(null);
+            keycapRoot.SetParent(null);
         }
 
-        return c;
+        return keycapRoot;
     }
 
     public void ShowHint(bool show)
