@@ -472,14 +472,14 @@ public class PlayerKeycapHolder : MonoBehaviour
         carriedKeycap = null;
     }
     
-    private System.Collections.IEnumerator TemporarilyIgnoreCollision(Collider col1, CharacterController player, float duration)
+    private System.Collections.IEnumerator TemporarilyIgnoreCollision(Collider col, CharacterController player, float duration)
     {
-        if (col1 == null || player == null) yield break;
-        Physics.IgnoreCollision(col1, player, true);
+        if (col == null || player == null) yield break;
+        Physics.IgnoreCollision(col, player, true);
         yield return new WaitForSeconds(duration);
         // The objects may be destroyed during the wait, so both are checked again before restoring
         // collision.
-        if (col1 != null && player != null) Physics.IgnoreCollision(col1, player, false);
+        if (col != null && player != null) Physics.IgnoreCollision(col, player, false);
     }
 
     /// <summary>
