@@ -501,8 +501,6 @@ public class KeycapSocket : MonoBehaviour
         currentPlacedKeycap = newRoot.gameObject;
         isOccupied = true;
         Physics.SyncTransforms();
-
-        FindAnyObjectByType<KeyboardPuzzleManager>();
     }
 
     public void PlaceKeycap(GameObject keycap)
@@ -550,7 +548,6 @@ public class KeycapSocket : MonoBehaviour
         }
 
         StartCoroutine(FinalizePlacementRoutine(root));
-        FindAnyObjectByType<KeyboardPuzzleManager>();
     }
 
     private IEnumerator FinalizePlacementRoutine(Transform rootKey)
