@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using UnityEngine.Events;
-using UnityEngine.InputSystem; // Добавляем пространство имен для нового Input System
+using UnityEngine.InputSystem;
 
 /// <summary>
 /// Event-трекер, гарантирующий то же самое, что делает G, но проверкой пары клавиш.
@@ -277,7 +277,7 @@ public class KeycapSwapEvent : MonoBehaviour
         }
     }
 
-    // ---) Проверка нажатия Shift ---------------------
+    // --- Проверка нажатия Shift ---------------------
     private bool CheckShiftInput()
     {
         // 1. Проверка старого Input (KeyCode.LeftShift == 304, KeyCode.RightShift == 303)

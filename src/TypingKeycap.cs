@@ -146,7 +146,7 @@ public class TypingKeycap : MonoBehaviour
         isSpringingBack = false;
     }
 
-    // --- ЧИСТАЯ ПРОВЕРКА ШИФТА (Без конфликтов пакетов) ---
+    // --- ПРОВЕРКА ШИФТА ---
     private bool CheckShiftInput()
     {
         // Проверяем и старый способ, и новый Input System одновременно
@@ -160,7 +160,7 @@ public class TypingKeycap : MonoBehaviour
         return false;
     }
 
-    // --- УЛУЧШЕННАЯ ПРОВЕРКА КОЛЛИЗИИ С ПОЛОМ ---
+    // --- ПРОВЕРКА КОЛЛИЗИИ С ПОЛОМ ---
     private bool IsPlayerStandingOnThisKey()
     {
         // An airborne player never counts as standing, so jumping over a key with Shift held does
